@@ -52,7 +52,7 @@ namespace LORDALIX.F4SD
 
             cLogManager.LogEntry(
                 "Registered System.Web.Http.Description.IApiExplorer for Matrix42 sandbox host.",
-                LogLevels.logINFO);
+                LogLevels.Info);
         }
     }
 }

@@ -1,17 +1,11 @@
 using LORDALIX.FASD.Base;
-using LORDALIX.FASD.Base.NewAsyncAPI;
-using LORDALIX.FASD.Base.SecurityContext;
 using LORDALIX.Logging;
-using JsonRpcTest;
 using Matrix42.Common;
 using Matrix42.Contracts.Common.Security;
-using Matrix42.Contracts.Platform.Services.Infrastructure.ADPermission;
-using Matrix42.Contracts.Platform.Services.Infrastructure.ADPermissionToken;
 using Matrix42.Contracts.ServiceManagement.EntityContracts;
 using Matrix42.Contracts.ServiceManagement.ServiceContracts;
 using Matrix42.Hosting.Contracts;
 using Matrix42.Pandora.Contracts;
-using Matrix42.Persistence.Contracts;
 using Matrix42.WebApi.Contracts;
 using System;
 using System.Collections.Generic;
@@ -23,8 +17,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using update4u.SPS.Utility.GlobalConfiguration;
-using static LORDALIX.FASD.F4SDHelperService;
-using GetRoleEntriesResult = JsonRpcTest.ApiJsonRpc.GetRoleEntriesResult;
+using static LORDALIX.F4SD.F4SDHelperService;
 
 namespace LORDALIX.F4SD
 {
