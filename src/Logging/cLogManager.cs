@@ -49,9 +49,17 @@ namespace LORDALIX.Logging
             DefaultLogger?.Manager.WriteEntry(exception.GetType().FullName, LogLevels.Error, (exception.Message + Environment.NewLine + exception.StackTrace).TrimEnd());
         }
 
+        /// <summary>Type.Method; for an async method, its own name rather than the state machine's MoveNext.</summary>
         private static string GetTheme(MethodBase method)
         {
-            return method?.DeclaringType?.Name + "." + method?.Name;
+            Type type = method?.DeclaringType;
+            string name = method?.Name;
+            if (type?.DeclaringType != null && type.Name.StartsWith("<") && type.Name.IndexOf('>') > 1)
+            {
+                name = type.Name.Substring(1, type.Name.IndexOf('>') - 1);
+                type = type.DeclaringType;
+            }
+            return type?.Name + "." + name;
         }
 
         internal void WriteEntry(string theme, LogLevels level, string message)
