@@ -34,7 +34,7 @@ namespace F4SD.Tests
         }
 
         [Fact]
-        public async Task OverviewCounts_in_personal_scope_take_only_tickets_assigned_to_the_user()
+        public async Task OverviewCounts_take_the_asked_keys_and_nothing_without_a_sid()
         {
             var bob = await Host.Api($"getTicketOverviewCounts?sid={Host.BobSid}&keys=TicketsActive,IncidentActive,Unknown").getTicketOverviewCounts(Host.BobSid, keys: "TicketsActive,IncidentActive,Unknown");
             var nobody = await Host.Api("getTicketOverviewCounts?keys=TicketsActive").getTicketOverviewCounts("", keys: "TicketsActive");
@@ -55,6 +55,17 @@ namespace F4SD.Tests
                 .getTicketList(Host.BobSid, 100000, option, queues);
 
             Assert.Equal(expected, string.Join(",", tickets.Select(ticket => ticket.Name)));
+        }
+
+        [Theory]
+        [InlineData(2, "1st Level:90000000-0000-0000-0000-000000000001", 0, 1)]
+        [InlineData(3, "", 1, 0)]
+        public async Task Overview_queue_options_limit_the_counted_tickets(int option, string queues, int ticketsCritical, int incidentCritical)
+        {
+            var result = await Host.Api($"getTicketOverviewCounts?sid={Host.AnnaSid}&scope=role&keys=TicketsCritical,IncidentCritical&queueoption={option}&queues={WebUtility.UrlEncode(queues)}")
+                .getTicketOverviewCounts(Host.AnnaSid, "role", "TicketsCritical,IncidentCritical", option, queues);
+
+            Assert.Equal((ticketsCritical, incidentCritical), (result.Counts["TicketsCritical"], result.Counts["IncidentCritical"]));
         }
 
         [Fact]
