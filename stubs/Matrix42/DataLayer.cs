@@ -181,9 +181,7 @@ namespace update4u.SPS.DataLayer.Transaction
 
     public class SPSTransactionOptions
     {
-        public SPSTransactionOptions(System.Data.IsolationLevel isolationLevel) { IsolationLevel = isolationLevel; }
-
-        public System.Data.IsolationLevel IsolationLevel { get; }
+        public SPSTransactionOptions(System.Data.IsolationLevel isolationLevel) { }
     }
 
     /// <summary>The in-memory database has no transactions: the scope only marks where the host's would be.</summary>

@@ -71,9 +71,7 @@ namespace Matrix42.WebApi.Contracts
     [AttributeUsage(AttributeTargets.Method)]
     public class OperationTypeAttribute : Attribute
     {
-        public OperationTypeAttribute(OperationType type) { Type = type; }
-
-        public OperationType Type { get; }
+        public OperationTypeAttribute(OperationType type) { }
     }
 }
 
