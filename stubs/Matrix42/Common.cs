@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text;
 using HtmlAgilityPack;
 
 namespace Matrix42.Common
@@ -40,7 +41,19 @@ namespace Matrix42.Common.Html
         {
             var document = new HtmlDocument();
             document.LoadHtml(html ?? string.Empty);
-            return HtmlEntity.DeEntitize(document.DocumentNode.InnerText).Trim();
+            var text = new StringBuilder();
+            AppendText(document.DocumentNode, text);
+            return HtmlEntity.DeEntitize(text.ToString()).Trim();
+        }
+
+        private static readonly string[] LineElements = { "p", "div", "li", "tr", "h1", "h2", "h3", "h4", "h5", "h6" };
+
+        /// <summary>Appends the node's text; <c>br</c> and a block element that has not just ended one end a line.</summary>
+        private static void AppendText(HtmlNode node, StringBuilder text)
+        {
+            if (node is HtmlTextNode textNode) text.Append(textNode.Text);
+            foreach (HtmlNode child in node.ChildNodes) AppendText(child, text);
+            if (node.Name == "br" || LineElements.Contains(node.Name) && !text.ToString().EndsWith(Environment.NewLine)) text.Append(Environment.NewLine);
         }
     }
 }
