@@ -141,7 +141,8 @@ internal static class Program
         }
         if (routeValues.TryGetValue(parameter.Name, out string text) || query.TryGetValue(parameter.Name, out text))
         {
-            return new JValue(text).ToObject(type);
+            try { return new JValue(text).ToObject(type); }
+            catch (Exception exception) when (exception is FormatException || exception is ArgumentException || exception is OverflowException) { }
         }
         if (parameter.HasDefaultValue && parameter.DefaultValue != null)
         {
