@@ -211,7 +211,7 @@ namespace LORDALIX.F4SD
                 string filter = GetActivityFilter(userSid, hours, ticketAndServiceRequestEnabled(), queueoption, queues);
                 cLogManager.LogEntry("ASql Filter: " + filter);
 
-                DataTable sqltickets = FragmentRequestBase.SimpleLoad(SPSActivityClassBaseID, String.Format("[Expression-ObjectID] as EOID, TicketNumber, Subject, Service.ID as ServiceId, Service.Name as ServiceName, SUBQUERY(BasicSchemaObjectType as bso, bso.Name, bso.id = base.T(SPSCommonClassBase).TypeID) as ActivityType, COALESCE(T(SPSActivityClassIncident).Asset.T(SPSComputerClassBase).Name, T(SPSActivityClassIncident).Asset.T(SPSAssetClassSIMCard).PhoneNumber, T(SPSActivityClassIncident).Asset.Name, T(SPSActivityClassIncident).Asset.objectid) as AssetName, SUBQUERY(BasicSchemaObjectType AS t, t.Name, t.ID=base.T(SPSActivityClassIncident).Asset.T(SPSCommonClassBase).TypeID) as AssetCIName, CASE WHEN Initiator.PrimaryAccount.T(SPSAccountClassAd).Sid = '{0}' THEN 1 ELSE 0 END AS IsPrimaryAccount", userSid), filter);
+                DataTable sqltickets = FragmentRequestBase.SimpleLoad(SPSActivityClassBaseID, String.Format("[Expression-ObjectID] as EOID, TicketNumber, Subject, Service.ID as ServiceId, Service.Name as ServiceName, SUBQUERY(BasicSchemaObjectType as bso, bso.Name, bso.id = base.T(SPSCommonClassBase).TypeID) as ActivityType, COALESCE(T(SPSActivityClassIncident).Asset.T(SPSComputerClassBase).Name, T(SPSActivityClassIncident).Asset.T(SPSAssetClassSIMCard).PhoneNumber, T(SPSActivityClassIncident).Asset.Name, T(SPSActivityClassIncident).Asset.objectid) as AssetName, SUBQUERY(BasicSchemaObjectType AS t, t.Name, t.ID=base.T(SPSActivityClassIncident).Asset.T(SPSCommonClassBase).TypeID) as AssetCIName, CASE WHEN Initiator.PrimaryAccount.T(SPSAccountClassAd).Sid = '{0}' THEN 1 ELSE 0 END AS IsPrimaryAccount", Escape(userSid)), filter);
                 if (sqltickets == null || sqltickets.Rows == null || sqltickets.Rows.Count == 0)
                 {
                     cLogManager.LogEntry($"No activity entries found for userSid: '{userSid}'", LogLevels.Warn);
@@ -1254,7 +1254,7 @@ namespace LORDALIX.F4SD
                     if (sqlcategories == null || sqlcategories.Rows == null || sqlcategories.Rows.Count <= 0)
                     {
                         cLogManager.LogEntry($"No Category entry list found with Initiator='{categoryEOId}'", LogLevels.Warn);
-                        return null;
+                        continue;
                     }
                     string hierarchical = string.Join(" > ", sqlcategories.Rows.Cast<DataRow>().Reverse().Select(row => getStringFromObject(row["Name"])));
 

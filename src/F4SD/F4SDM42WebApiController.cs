@@ -47,7 +47,7 @@ namespace LORDALIX.F4SD
         {
             if (Request?.RequestUri is { } uri)
             {
-                return uri.Scheme + Uri.SchemeDelimiter + uri.Host;
+                return uri.Scheme + Uri.SchemeDelimiter + uri.Authority;
             }
 
             return string.Empty;
