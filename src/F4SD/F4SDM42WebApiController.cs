@@ -39,7 +39,7 @@ namespace LORDALIX.F4SD
     internal readonly GlobalConfigurationProvider _globalConfigurationProvider;
     private readonly IDependencyResolver _resolver;
     private readonly IEnumerationProvider _enumerationProvider;
-    private readonly F4SDHelperService _f4stHelperService;
+    private readonly F4SDHelperService _f4sdHelperService;
 
     public string BaseUrl
     {
@@ -66,7 +66,7 @@ namespace LORDALIX.F4SD
 
             _globalConfigurationProvider = GlobalConfigurationProvider.Instance;
 
-            _f4stHelperService = new F4SDHelperService();
+            _f4sdHelperService = new F4SDHelperService();
 
             EnsureInitialized();
         }
@@ -121,7 +121,7 @@ namespace LORDALIX.F4SD
           await Task.Delay(0);
           sid = QueryValue(sid, "sid");
           assetname = QueryValue(assetname, "assetname");
-          return await _f4stHelperService.getDirectLinkCreateTicket(sid, assetname) ?? new F4SDHelperService.DirectLink();
+          return await _f4sdHelperService.getDirectLinkCreateTicket(sid, assetname) ?? new F4SDHelperService.DirectLink();
       }
   [Route("getDirectLinkF4SD")]
       [HttpGet]
@@ -129,7 +129,7 @@ namespace LORDALIX.F4SD
       {
           eoid = QueryValue(eoid, "eoid");
           type = QueryValue(type, "type");
-          return await _f4stHelperService.getDirectLinkF4SD(eoid, type) ?? string.Empty;
+          return await _f4sdHelperService.getDirectLinkF4SD(eoid, type) ?? string.Empty;
       }
 
     [Route("getTicketList")]
@@ -141,14 +141,14 @@ namespace LORDALIX.F4SD
           queueoption = QueryValue(queueoption, "queueoption");
           queues = QueryValue(queues, "queues");
           var selectedQueues = ParseQueues(queues);
-          return await _f4stHelperService.getTicketListByUser(sid, hours, queueoption, selectedQueues) ?? new List<cF4SDTicketSummary>();
+          return await _f4sdHelperService.getTicketListByUser(sid, hours, queueoption, selectedQueues) ?? new List<cF4SDTicketSummary>();
       }
     [Route("getTicketDetails")]
     [HttpGet]
     public async Task<cF4SDTicket> getTicketDetails([FromUri] Guid objectId)
       {
           objectId = QueryValue(objectId, "objectId");
-          var tickets = await _f4stHelperService.getTicketDetails(new List<Guid> { objectId });
+          var tickets = await _f4sdHelperService.getTicketDetails(new List<Guid> { objectId });
           if (tickets?.Count > 0)
               return tickets[0];
           return new cF4SDTicket() { TicketObjectId = objectId };
@@ -158,7 +158,7 @@ namespace LORDALIX.F4SD
     public async Task<List<cF4SDTicket.cTicketJournalItem>> getTicketHistory([FromUri] Guid objectId)
       {
           objectId = QueryValue(objectId, "objectId");
-          return await _f4stHelperService.GetJournalEntries(objectId) ?? new List<cF4SDTicket.cTicketJournalItem>();
+          return await _f4sdHelperService.GetJournalEntries(objectId) ?? new List<cF4SDTicket.cTicketJournalItem>();
       }
 
     [Route("getTicketOverviewCounts")]
@@ -181,7 +181,7 @@ namespace LORDALIX.F4SD
             .Where(key => !string.IsNullOrWhiteSpace(key))
             .ToList();
           var selectedQueues = ParseQueues(queues);
-          return await _f4stHelperService.getTicketOverviewCounts(sid, scope, selectedKeys, queueoption, selectedQueues)
+          return await _f4sdHelperService.getTicketOverviewCounts(sid, scope, selectedKeys, queueoption, selectedQueues)
             ?? new F4SDHelperService.TicketOverviewCountsResult();
       }
 
@@ -201,7 +201,7 @@ namespace LORDALIX.F4SD
             .ToList();
           var selectedQueues = ParseQueues(request?.Queues ?? string.Empty);
 
-          return await _f4stHelperService.getTicketOverviewCountsByRoles(
+          return await _f4sdHelperService.getTicketOverviewCountsByRoles(
             request?.Sid,
             roleIds,
             keys,
@@ -226,7 +226,7 @@ namespace LORDALIX.F4SD
           queueoption = QueryValue(queueoption, "queueoption");
           queues = QueryValue(queues, "queues");
           var selectedQueues = ParseQueues(queues);
-          return await _f4stHelperService.getTicketOverviewRelations(sid, scope, key, count, queueoption, selectedQueues)
+          return await _f4sdHelperService.getTicketOverviewRelations(sid, scope, key, count, queueoption, selectedQueues)
             ?? new List<F4SDHelperService.TicketOverviewRelationDto>();
       }
 
@@ -272,7 +272,7 @@ namespace LORDALIX.F4SD
           }
 
           var userCondition = AsqlHelper.BuildInCondition("ID", new[] { currentUserId });
-          return await _f4stHelperService.UserPermissionsInfo(userCondition)
+          return await _f4sdHelperService.UserPermissionsInfo(userCondition)
             ?? new UserPermissionsInfo();
       }
 
@@ -293,7 +293,7 @@ namespace LORDALIX.F4SD
 
           if (!string.IsNullOrEmpty(userCondition))
           {
-              return await _f4stHelperService.UserPermissionsInfo(userCondition) ?? new UserPermissionsInfo();
+              return await _f4sdHelperService.UserPermissionsInfo(userCondition) ?? new UserPermissionsInfo();
           }
           else
           {
@@ -500,7 +500,7 @@ namespace LORDALIX.F4SD
               download = QueryValue(download, "download");
               count = QueryValue(count, "count");
               filter = QueryValue(filter, "filter");
-              var result = _f4stHelperService.privGetLog(download, count, Request, filter);
+              var result = _f4sdHelperService.privGetLog(download, count, Request, filter);
               if (result == null) return new StatusCodeResult(HttpStatusCode.NoContent);
               return new ResponseMessageResult(result);
           }
