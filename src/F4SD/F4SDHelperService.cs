@@ -1295,8 +1295,8 @@ namespace LORDALIX.F4SD
                     string serializedViewOptions = Newtonsoft.Json.JsonConvert.SerializeObject(viewOptions);
                     string serializedViewOptionsEnc = System.Net.WebUtility.UrlEncode(serializedViewOptions);
 
-                    string direcLLinkPreview = String.Format(TicketDirectLinkPreviewTemplate, F4SDM42WebApiController.defaultInstance.BaseUrl, ciName, objectid);
-                    string direcLLinkEdit = String.Format(TicketDirectLinkEditTemplate, F4SDM42WebApiController.defaultInstance.BaseUrl, ciName, objectid);
+                    string directLinkPreview = String.Format(TicketDirectLinkPreviewTemplate, F4SDM42WebApiController.defaultInstance.BaseUrl, ciName, objectid);
+                    string directLinkEdit = String.Format(TicketDirectLinkEditTemplate, F4SDM42WebApiController.defaultInstance.BaseUrl, ciName, objectid);
                     string directLinkClose = String.Format(IncidentDirectLinkCloseTemplate, F4SDM42WebApiController.defaultInstance.BaseUrl, objectid, serializedViewOptionsEnc);
 
                     cLogManager.LogEntry($"Activity found: ObjectID={objectid}, TicketNumber={ticketName}, Subject={subject}, State={stateId}");
@@ -1324,7 +1324,7 @@ namespace LORDALIX.F4SD
                         CategoryHierarchical = hierarchical,
                         CategoryId = categoryEOId,
                         Category = category,
-                        DirectLinkPreview = direcLLinkPreview,
+                        DirectLinkPreview = directLinkPreview,
                         Urgency = urgency,
                         UrgencyId = urgencyId,
                         Impact = impact,
@@ -1346,7 +1346,7 @@ namespace LORDALIX.F4SD
 
                     if (t.StatusId != 204)
                     {
-                        t.DirectLinkEdit = direcLLinkEdit;
+                        t.DirectLinkEdit = directLinkEdit;
                     }
 
                     if (ciName.ToUpper() == "SPSACTIVITYTYPEINCIDENT" || ciName.ToUpper() == "SPSACTIVITYTYPESERVICEREQUEST")
@@ -1427,8 +1427,8 @@ namespace LORDALIX.F4SD
 
         private static IReadOnlyList<JournalEntryInfo> LoadJournalEntries(Guid activityEOID)
         {
-            IJournalService javaObject = F4SDM42WebApiController.defaultInstance.GetJournalService();
-            var serviceType = javaObject.GetType();
+            IJournalService journalService = F4SDM42WebApiController.defaultInstance.GetJournalService();
+            var serviceType = journalService.GetType();
 
             string objectLinkTemplate =
                 "<a href=\"#\" class=\"mx-object-journal--link {0} {1}\">{2}</a>";
@@ -1448,7 +1448,7 @@ namespace LORDALIX.F4SD
 
                 try
                 {
-                    var result = method.Invoke(javaObject, arguments);
+                    var result = method.Invoke(journalService, arguments);
                     if (result is JournalEntryInfo[] journalEntries)
                     {
                         return journalEntries;
@@ -1662,37 +1662,37 @@ namespace LORDALIX.F4SD
             {
                 if (String.IsNullOrEmpty(Filter)) return null;
 
-                List<M42Asset> OurAssets = new List<M42Asset>();
+                List<M42Asset> assets = new List<M42Asset>();
                 cLogManager.LogEntry("ASql Filter: " + Filter);
 
-                var sqlactivities = FragmentRequestBase.SimpleLoad(SPSAssetClassBaseID, "Id, COALESCE(T(SPSComputerClassBase).Name, T(SPSAssetClassSIMCard).PhoneNumber, Name) as AssetName, SUBQUERY(BasicSchemaObjectType AS t, t.Name, t.ID=base.T(SPSCommonClassBase).TypeID) as CIName, SUBQUERY(BasicSchemaObjectType AS t, t.Id, t.ID=base.T(SPSCommonClassBase).TypeID) as CIId, SKU.Type as SKUTypeId, SKU.Type.DisplayString as SKUType, SKU.Type.AssetGroup as SKUAssetGroupId, SUBQUERY(SPSAssetPickupTypeCategory AS ag, ag.DisplayString, ag.Value=base.SKU.Type.AssetGroup) as SKUAssetGroup, T(SPSComputerClassAD).Domain.NT4Name as DomainName, T(SPSComputerClassAD).Sid as Sid", Filter);
-                if (sqlactivities == null || sqlactivities.Rows == null || sqlactivities.Rows.Count <= 0)
+                var sqlassets = FragmentRequestBase.SimpleLoad(SPSAssetClassBaseID, "Id, COALESCE(T(SPSComputerClassBase).Name, T(SPSAssetClassSIMCard).PhoneNumber, Name) as AssetName, SUBQUERY(BasicSchemaObjectType AS t, t.Name, t.ID=base.T(SPSCommonClassBase).TypeID) as CIName, SUBQUERY(BasicSchemaObjectType AS t, t.Id, t.ID=base.T(SPSCommonClassBase).TypeID) as CIId, SKU.Type as SKUTypeId, SKU.Type.DisplayString as SKUType, SKU.Type.AssetGroup as SKUAssetGroupId, SUBQUERY(SPSAssetPickupTypeCategory AS ag, ag.DisplayString, ag.Value=base.SKU.Type.AssetGroup) as SKUAssetGroup, T(SPSComputerClassAD).Domain.NT4Name as DomainName, T(SPSComputerClassAD).Sid as Sid", Filter);
+                if (sqlassets == null || sqlassets.Rows == null || sqlassets.Rows.Count <= 0)
                 {
                     cLogManager.LogEntry($"SPSAssetClassBase fragment not found: ClassId={SPSActivityClassIncidentID}, Filter={Filter}");
                     return null;
                 }
-                foreach (System.Data.DataRow row in sqlactivities.Rows)
+                foreach (System.Data.DataRow row in sqlassets.Rows)
                 {
-                    M42Asset ourrow = new M42Asset();
+                    M42Asset asset = new M42Asset();
 
-                    ourrow.Id = getGuidFromObject(row["Id"]);
-                    ourrow.Name = getStringFromObject(row["AssetName"]);
-                    ourrow.CIName = getStringFromObject(row["CIName"]);
-                    ourrow.CIId = getGuidFromObject(row["CIId"]);
-                    ourrow.SKUTypeId = getIntFromObject(row["SKUTypeId"],0);
-                    ourrow.SKUType = getStringFromObject(row["SKUType"]);
-                    ourrow.SKUAssetGroupId = getIntFromObject(row["SKUAssetGroupId"],0);
-                    ourrow.SKUAssetGroup = getStringFromObject(row["SKUAssetGroup"]);
-                    ourrow.DomainName = getStringFromObject(row["DomainName"]);
-                    ourrow.Sid = getStringFromObject(row["Sid"]);
+                    asset.Id = getGuidFromObject(row["Id"]);
+                    asset.Name = getStringFromObject(row["AssetName"]);
+                    asset.CIName = getStringFromObject(row["CIName"]);
+                    asset.CIId = getGuidFromObject(row["CIId"]);
+                    asset.SKUTypeId = getIntFromObject(row["SKUTypeId"],0);
+                    asset.SKUType = getStringFromObject(row["SKUType"]);
+                    asset.SKUAssetGroupId = getIntFromObject(row["SKUAssetGroupId"],0);
+                    asset.SKUAssetGroup = getStringFromObject(row["SKUAssetGroup"]);
+                    asset.DomainName = getStringFromObject(row["DomainName"]);
+                    asset.Sid = getStringFromObject(row["Sid"]);
 
-                    OurAssets.Add(ourrow);
+                    assets.Add(asset);
 
-                    cLogManager.LogEntry($"Asset found: Id={ourrow.Id}, Name={ourrow.Name}, CIName={ourrow.CIName}");
+                    cLogManager.LogEntry($"Asset found: Id={asset.Id}, Name={asset.Name}, CIName={asset.CIName}");
 
                 }
 
-                return OurAssets;
+                return assets;
             }
             catch (Exception e)
             {
@@ -1739,8 +1739,8 @@ namespace LORDALIX.F4SD
             try
             {
                 // SID format validation, e.g. S-1-5-21-1234567890-1234567890-123456789-123
-                String guidRegex = @"^S-\d-\d+-(\d+-){1,14}\d+$";
-                if (string.IsNullOrEmpty(sid) || !Regex.IsMatch(sid, guidRegex))
+                String sidRegex = @"^S-\d-\d+-(\d+-){1,14}\d+$";
+                if (string.IsNullOrEmpty(sid) || !Regex.IsMatch(sid, sidRegex))
                 {
                     cLogManager.LogEntry("Invalid or empty SID: '" + sid + "'", LogLevels.Warn);
                     return Guid.Empty;
@@ -1932,8 +1932,8 @@ namespace LORDALIX.F4SD
                 {
                     var LogFileName = (cLogManager.DefaultLogger.Manager as cLogManagerFile).GetLogFileName();
 
-                    var tmpFile = new MemoryStream();
-                    var zip = new ZipArchive(tmpFile, ZipArchiveMode.Create, true);
+                    var zipStream = new MemoryStream();
+                    var zip = new ZipArchive(zipStream, ZipArchiveMode.Create, true);
 
                     var files = Directory.GetFiles(Path.GetDirectoryName(LogFileName), "*.log");
                     foreach (var file in files)
@@ -1944,11 +1944,11 @@ namespace LORDALIX.F4SD
                     }
                     zip.Dispose();     // Flush to MemoryStream, don't close
 
-                    tmpFile.Position = 0;  // rewind for reading
+                    zipStream.Position = 0;  // rewind for reading
 
 
                     HttpResponseMessage response = request.CreateResponse(HttpStatusCode.OK);
-                    response.Content = new StreamContent(tmpFile);
+                    response.Content = new StreamContent(zipStream);
                     response.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment")
                     {
                         FileName = Path.GetFileNameWithoutExtension(LogFileName) + ".zip",
@@ -2025,16 +2025,16 @@ namespace LORDALIX.F4SD
                             {
                                 if (String.IsNullOrEmpty(parts[0]))
                                 {
-                                    var e = list.Last();
-                                    e.Message += Environment.NewLine + parts[4];
+                                    var lastEntry = list.Last();
+                                    lastEntry.Message += Environment.NewLine + parts[4];
                                 }
                                 else
                                 {
-                                    DateTime.TryParseExact(parts[0], "yyyy-MM-dd HH:mm:ss:fffff", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime result1);
+                                    DateTime.TryParseExact(parts[0], "yyyy-MM-dd HH:mm:ss:fffff", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime logDate);
                                     list.Add(new cM42LogEntry()
                                     {
                                         LineNumber = i+1,
-                                        date = result1,
+                                        date = logDate,
                                         ProcessId = parts[1],
                                         logLvl = parts[3],
                                         Theme = parts[2],
@@ -2223,15 +2223,15 @@ namespace LORDALIX.F4SD
                             continue;
                         }
 
-                        var pid = getStringFromObject(row["Name"]);
-                        if (string.IsNullOrEmpty(pid))
+                        var name = getStringFromObject(row["Name"]);
+                        if (string.IsNullOrEmpty(name))
                         {
                             cLogManager.LogEntry("no Name found for entry");
                         }
-                        cLogManager.LogEntry($"Role Membership found: ID={id}, Name={pid}");
+                        cLogManager.LogEntry($"Role Membership found: ID={id}, Name={name}");
                         RoleMemberships.Add(new M42Role() { 
                             Id = id,
-                            Name = pid 
+                            Name = name 
                         });
                     }
                 }
@@ -2257,10 +2257,10 @@ namespace LORDALIX.F4SD
                 await Task.Delay(0);
 
                 UserPermissionsInfo retVal = new UserPermissionsInfo();
-                List<M42User> usersRetval = getUsersByAsql(filter);
-                if (usersRetval != null && usersRetval.Count == 1)
+                List<M42User> users = getUsersByAsql(filter);
+                if (users != null && users.Count == 1)
                 {
-                    retVal.User = usersRetval[0];
+                    retVal.User = users[0];
                     retVal.Roles = await getRoleMembershipById(retVal.User.Id);
                     retVal.User.IsAdmin = (retVal.Roles?.Where(i => i.Id == Administrators).FirstOrDefault() != null);
                     return retVal;

@@ -433,12 +433,12 @@ namespace LORDALIX.F4SD
               .Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
               .Select(part =>
               {
-                  var separator = part.Split(':');
-                  if (separator.Length != 2)
+                  var parts = part.Split(':');
+                  if (parts.Length != 2)
                       return null;
 
-                  var queueName = WebUtility.UrlDecode(separator[0]);
-                  if (!Guid.TryParse(WebUtility.UrlDecode(separator[1]), out var queueId))
+                  var queueName = WebUtility.UrlDecode(parts[0]);
+                  if (!Guid.TryParse(WebUtility.UrlDecode(parts[1]), out var queueId))
                       return null;
 
                   return new cApiM42TicketQueueInfo
