@@ -2006,7 +2006,7 @@ namespace LORDALIX.F4SD
             return (result);
         }
 
-        internal List<cM42LogEntry> privGetLog2()
+        internal List<cM42LogEntry> privGetLogEntries()
         {
             var LogFileName = (cLogManager.DefaultLogger.Manager as cLogManagerFile).GetLogFileName();
             using (var inStream = new FileStream(LogFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -2162,9 +2162,9 @@ namespace LORDALIX.F4SD
             return (Guid.Empty);
         }
 
-        internal cM42LogEntry privGetLog2(int id)
+        internal cM42LogEntry privGetLogEntry(int id)
         {
-            return (privGetLog2().Find(x => x.LineNumber == id));
+            return (privGetLogEntries().Find(x => x.LineNumber == id));
         }
 
         /*

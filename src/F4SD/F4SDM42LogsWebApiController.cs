@@ -79,7 +79,7 @@ namespace LORDALIX.F4SD
             {
                 // A null result from the helper service is treated as an empty log rather than an
                 // error.
-                var rawEntries = this._f4sdHelperService.privGetLog2()
+                var rawEntries = this._f4sdHelperService.privGetLogEntries()
                                      ?? Enumerable.Empty<cM42LogEntry>();
                 return ApplyLogFilter(rawEntries, queryOptions);
             }
@@ -101,7 +101,7 @@ namespace LORDALIX.F4SD
         public int Log2Count(ODataQueryOptions<cM42LogEntry> queryOptions)
         {
             // Unlike getLog2, exceptions here are not caught and reach the caller.
-            var rawEntries = this._f4sdHelperService.privGetLog2() ?? Enumerable.Empty<cM42LogEntry>();
+            var rawEntries = this._f4sdHelperService.privGetLogEntries() ?? Enumerable.Empty<cM42LogEntry>();
             // Uses the same filter as getLog2, so the count always matches the number of entries
             // listed for the same $filter.
             return ApplyLogFilter(rawEntries, queryOptions).Count();
@@ -118,7 +118,7 @@ namespace LORDALIX.F4SD
         [OperationType(OperationType.Query)]
         public cM42LogEntry GetClass(int id)
         {
-            cM42LogEntry wantedObject = this._f4sdHelperService.privGetLog2(id);
+            cM42LogEntry wantedObject = this._f4sdHelperService.privGetLogEntry(id);
             // An unknown line number still yields an entry, empty except for the requested
             // LineNumber, instead of null.
             if (wantedObject == null)
