@@ -1005,7 +1005,7 @@ namespace LORDALIX.F4SD
 
         private (int,string) GetActivityState(Guid activityEOId)
         {
-            System.Data.DataTable sqlactivities = FragmentRequestBase.SimpleLoad(SPSCommonClassBaseID, "State.Value as State, State.DisplayString as StateDisp", $"[Expression-ObjectID] = '{activityEOId}'");
+            DataTable sqlactivities = FragmentRequestBase.SimpleLoad(SPSCommonClassBaseID, "State.Value as State, State.DisplayString as StateDisp", $"[Expression-ObjectID] = '{activityEOId}'");
             if (sqlactivities == null || sqlactivities.Rows == null || sqlactivities.Rows.Count <= 0)
             {
                 cLogManager.LogEntry($"SPSCommonClassBase fragment not found: ClassId={SPSCommonClassBaseID}, ObjectId={activityEOId}");
@@ -1025,8 +1025,8 @@ namespace LORDALIX.F4SD
         private string GetActivityFilter(string userSid, int hours, bool ticketAndServiceRequestEnabled, int queueoption, List<cApiM42TicketQueueInfo> queues)
         {
             string filter = "Initiator.Accounts.T(SPSAccountClassAd).Sid = '" + Escape(userSid) + "'";
-            string startDate = Matrix42.Common.AsqlHelper.PrepareDateTime(DateTime.UtcNow.AddHours(-hours), true);
-            string endDate = Matrix42.Common.AsqlHelper.PrepareDateTime(DateTime.UtcNow, true);
+            string startDate = AsqlHelper.PrepareDateTime(DateTime.UtcNow.AddHours(-hours), true);
+            string endDate = AsqlHelper.PrepareDateTime(DateTime.UtcNow, true);
 
             if (ticketAndServiceRequestEnabled)
             {
@@ -1107,7 +1107,7 @@ namespace LORDALIX.F4SD
                 }
 
                 string ActivityTypeClass = isTicketAndServiceRequestEnabled ? "SPSActivityTypeTicket" : "SPSActivityTypeIncident";
-                string serializedParams = Newtonsoft.Json.JsonConvert.SerializeObject(presetParams);
+                string serializedParams = JsonConvert.SerializeObject(presetParams);
                 string presetParamsSerialized = WebUtility.UrlEncode(serializedParams);
 
                 var link = String.Format(TicketDirectLinkCreateTemplate, F4SDM42WebApiController.defaultInstance.BaseUrl, ActivityTypeClass, presetParamsSerialized);
@@ -1168,10 +1168,10 @@ namespace LORDALIX.F4SD
             {
                 await Task.Delay(0);
 
-                var filter = Matrix42.Common.AsqlHelper.BuildInCondition("[Expression-ObjectId]", ticketObjectIds);
+                var filter = AsqlHelper.BuildInCondition("[Expression-ObjectId]", ticketObjectIds);
                 cLogManager.LogEntry("ASql Filter: " + filter);
 
-                System.Data.DataTable sqltickets = FragmentRequestBase.SimpleLoad(SPSActivityClassBaseID, "[Expression-ObjectId] as EOID, TicketNumber, Subject, Category.Name as Category, Category as CategoryId, CreatedDate, ClosedDate, Initiator as InitiatorId, Initiator.LastName + ISNULL(', ' + Initiator.FirstName, '') as Initiator, DescriptionHTML, Impact, Impact.DisplayString as ImpactDisp, Urgency, Urgency.DisplayString as UrgencyDisp, Priority, Priority.Description as PrioDisp, SolutionHTML", filter);
+                DataTable sqltickets = FragmentRequestBase.SimpleLoad(SPSActivityClassBaseID, "[Expression-ObjectId] as EOID, TicketNumber, Subject, Category.Name as Category, Category as CategoryId, CreatedDate, ClosedDate, Initiator as InitiatorId, Initiator.LastName + ISNULL(', ' + Initiator.FirstName, '') as Initiator, DescriptionHTML, Impact, Impact.DisplayString as ImpactDisp, Urgency, Urgency.DisplayString as UrgencyDisp, Priority, Priority.Description as PrioDisp, SolutionHTML", filter);
                 if (sqltickets == null || sqltickets.Rows == null)
                 {
                     cLogManager.LogEntry("No activity entry list found with [Expression-ObjectId]='" + String.Join(", ", ticketObjectIds) + "'", LogLevels.Warn);
@@ -1179,7 +1179,7 @@ namespace LORDALIX.F4SD
                 }
 
                 List<cF4SDTicket> tickets = new List<cF4SDTicket>();
-                foreach (System.Data.DataRow row in sqltickets.Rows)
+                foreach (DataRow row in sqltickets.Rows)
                 {
                     var objectid = getGuidFromObject(row["EOID"]);
                     if (objectid == Guid.Empty)
@@ -1250,7 +1250,7 @@ namespace LORDALIX.F4SD
 
                     cLogManager.LogEntry("get category information: " + filter);
                     filter = $"Recursive(Children).T(SPSScCategoryClassBase).Id='{categoryEOId}'";
-                    System.Data.DataTable sqlcategories = FragmentRequestBase.SimpleLoad(SPSScCategoryClassBaseID, "Name", filter);
+                    DataTable sqlcategories = FragmentRequestBase.SimpleLoad(SPSScCategoryClassBaseID, "Name", filter);
                     if (sqlcategories == null || sqlcategories.Rows == null || sqlcategories.Rows.Count <= 0)
                     {
                         cLogManager.LogEntry($"No Category entry list found with Initiator='{categoryEOId}'", LogLevels.Warn);
@@ -1292,8 +1292,8 @@ namespace LORDALIX.F4SD
                     viewOptions.type = ciName;
                     viewOptions.viewType = "action";
                     viewOptions.actionId = TicketCloseActionId;
-                    string serializedViewOptions = Newtonsoft.Json.JsonConvert.SerializeObject(viewOptions);
-                    string serializedViewOptionsEnc = System.Net.WebUtility.UrlEncode(serializedViewOptions);
+                    string serializedViewOptions = JsonConvert.SerializeObject(viewOptions);
+                    string serializedViewOptionsEnc = WebUtility.UrlEncode(serializedViewOptions);
 
                     string directLinkPreview = String.Format(TicketDirectLinkPreviewTemplate, F4SDM42WebApiController.defaultInstance.BaseUrl, ciName, objectid);
                     string directLinkEdit = String.Format(TicketDirectLinkEditTemplate, F4SDM42WebApiController.defaultInstance.BaseUrl, ciName, objectid);
@@ -1671,7 +1671,7 @@ namespace LORDALIX.F4SD
                     cLogManager.LogEntry($"SPSAssetClassBase fragment not found: ClassId={SPSActivityClassIncidentID}, Filter={Filter}");
                     return null;
                 }
-                foreach (System.Data.DataRow row in sqlassets.Rows)
+                foreach (DataRow row in sqlassets.Rows)
                 {
                     M42Asset asset = new M42Asset();
 
@@ -1777,7 +1777,7 @@ namespace LORDALIX.F4SD
                     return null;
                 }
 
-                foreach (System.Data.DataRow row in sqlusers.Rows)
+                foreach (DataRow row in sqlusers.Rows)
                 {
                     var id = getGuidFromObject(row["ID"]);
                     if (id == Guid.Empty)
@@ -1825,7 +1825,7 @@ namespace LORDALIX.F4SD
                         Name = name,
                         State = state,
                         Locale = locale,
-                        LanguageId = new System.Globalization.CultureInfo(locale).LCID % 1024,
+                        LanguageId = new CultureInfo(locale).LCID % 1024,
                         StateDisp = statedisp
                     });
                 }
@@ -1859,7 +1859,7 @@ namespace LORDALIX.F4SD
                     return null;
                 }
 
-                foreach (System.Data.DataRow row in sqlAccounts.Rows)
+                foreach (DataRow row in sqlAccounts.Rows)
                 {
                     var id = getGuidFromObject(row["ID"]);
                     if (id == Guid.Empty)
@@ -2059,7 +2059,7 @@ namespace LORDALIX.F4SD
                     return Default;
                 }
 
-                if (o is System.DBNull)
+                if (o is DBNull)
                 {
                     return Default;
                 }
@@ -2094,7 +2094,7 @@ namespace LORDALIX.F4SD
                     return DateTime.MinValue;
                 }
 
-                if (o is System.DBNull)
+                if (o is DBNull)
                 {
                     return DateTime.MinValue;
                 }
@@ -2123,7 +2123,7 @@ namespace LORDALIX.F4SD
                     return Default;
                 }
 
-                if (o is System.DBNull)
+                if (o is DBNull)
                 {
                     return Default;
                 }
@@ -2143,7 +2143,7 @@ namespace LORDALIX.F4SD
                     return (Guid.Empty);
                 }
 
-                if (o is System.DBNull)
+                if (o is DBNull)
                 {
                     return Guid.Empty;
                 }
@@ -2182,7 +2182,7 @@ namespace LORDALIX.F4SD
             {
                 await Task.Delay(0);
 
-                var filter = $"Members.Id = '{UserId.ToString()}'";
+                var filter = $"Members.Id = '{UserId}'";
                 cLogManager.LogEntry("ASql Filter: " + filter);
                 
                 var assignmentRequest = new FragmentRequestBase(SPSSecurityClassRole, ColumnSelectOption.SelectedColumns, "Id as Id, Name as Name");
@@ -2211,9 +2211,9 @@ namespace LORDALIX.F4SD
                     return RoleMemberships;
                 }
 
-                foreach (System.Data.DataRow row in sqlroles.Rows)
+                foreach (DataRow row in sqlroles.Rows)
                 {
-                    if (!row.Table.Columns.Contains("LCID") || ((System.Int32)row["LCID"] == 9)) // English
+                    if (!row.Table.Columns.Contains("LCID") || ((int)row["LCID"] == 9)) // English
                     {
                         var idColumn = row.Table.Columns.Contains("Owner") ? "Owner" : "ID"; // Owner = multilingual, otherwise use ID
                         var id = getGuidFromObject(row[idColumn]);

@@ -42,9 +42,9 @@ namespace LORDALIX.F4SD
                     {
                         return;
                     }
-                    Assembly calledAssembly = System.Reflection.Assembly.GetExecutingAssembly();
+                    Assembly calledAssembly = Assembly.GetExecutingAssembly();
                     cLogManagerFile.CreateInstance(true, calledAssembly);
-                    System.Reflection.MethodBase thisMethod = System.Reflection.MethodBase.GetCurrentMethod();
+                    MethodBase thisMethod = MethodBase.GetCurrentMethod();
                     cLogManager.LogMethodBegin(thisMethod);
                     cLogManager.DefaultLogger.LogAssemblyInfo(calledAssembly,LogLevels.Info);
                     // The flag is set only after the log manager and assembly info succeed; an
@@ -114,7 +114,7 @@ namespace LORDALIX.F4SD
         /// </summary>
         /// <param name="id">The uniqueKey.</param>
         /// <returns></returns>
-        [Matrix42.WebApi.Contracts.RouteAttribute("{id}")]
+        [Route("{id}")]
         [OperationType(OperationType.Query)]
         public cM42LogEntry GetClass(int id)
         {

@@ -12,7 +12,7 @@ namespace LORDALIX.F4SDM
         /// <summary>
         /// For example, LineNumber 42 gives "Line 42".
         /// </summary>
-        public string DisplayName => $"Line {this.LineNumber.ToString()}";
+        public string DisplayName => $"Line {this.LineNumber}";
         
         public DateTime date { get; set; }
         public string ProcessId { get; set; }
